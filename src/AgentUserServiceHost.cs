@@ -17,14 +17,12 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
     using Torritix.Client.Framework.Common.Annotations;
     using Torritix.Client.Framework.Common.Exceptions;
     using Torritix.Client.Framework.Common.Extensions;
-    using Torritix.Client.Framework.Common.Security.Messages;
     using Torritix.Client.Framework.Interfaces;
     using Torritix.Client.Framework.Interfaces.AgentEvents;
     using Torritix.Client.Framework.Security;
     using Torritix.RPC.Management.Interfaces;
     using Torritix.RPC.Transport;
     using Torritix.RPC.Transport.Interfaces;
-    using Torritix.RPC.Transport.Security;
     using Security.Interfaces;
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.RPC.Management.Interfaces;
-using Torritix.RPC.Management;
 using Torritix.RPC.Transport.Interfaces;
 using Torritix.RPC.Transport;
 using StreamJsonRpc;
