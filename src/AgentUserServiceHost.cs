@@ -912,7 +912,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                             ProcessStartInfo startInfo = new ProcessStartInfo
                             {
                                 UseShellExecute = false,
-                                FileName = "\"" + this.userProcessExecutable + "\"",
+                                FileName = this.userProcessExecutable,
                                 Verb = action,
                                 Arguments = regData
                             };

@@ -1,8 +1,7 @@
 using System;
 using System.IO;
-using System.IO.Pipes;
-using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Exceptions;
+using Torritix.Client.Framework.Host;
 using Torritix.Client.Framework.Interfaces;
 using Xunit;
 using Plugin = Torritix.Client.Framework.Plugin.UserProcess.AgentUserServiceHost;
@@ -14,15 +13,14 @@ namespace AgentUserServiceHost.Tests
         [Fact]
         public void Plugin_ReportsItsIdentityAndItsPipeServerAcceptsAClient()
         {
-            IAgent agent = TestAgent.Create();
+            Agent agent = TestAgent.Create();
             using var plugin = new Plugin(agent);
 
             AgentPluginInfo info = plugin.GetAgentPluginInfo();
             Assert.Equal("AgentUserServiceHost", info.PluginName);
             Assert.Equal(new Guid("{86BD1CBA-E3BE-48FE-A23B-B1F9670D62B0}"), info.PluginGuid);
 
-            using var client = new NamedPipeClientStream(".", AgentInfo.GetUserServicePipeName(agent.ServiceName), PipeDirection.InOut, PipeOptions.Asynchronous);
-            client.Connect(5000);
+            using var client = TestAgent.ConnectToPipe(agent, 5000);
             Assert.True(client.IsConnected);
         }
 

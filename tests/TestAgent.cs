@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Host;
 using Torritix.Client.Framework.Plugin.UserProcess;
@@ -17,5 +18,12 @@ namespace AgentUserServiceHost.Tests
             new Agent("AUSH" + Guid.NewGuid().ToString("N").Substring(0, 12),
                 new AgentConfig { UserProcessExecutable = userProcessExecutable, UserProcessMutexGuid = Guid.NewGuid() },
                 trustedFiles);
+
+        public static NamedPipeClientStream ConnectToPipe(Agent agent, int timeout)
+        {
+            var client = new NamedPipeClientStream(".", AgentInfo.GetUserServicePipeName(agent.ServiceName), PipeDirection.InOut, PipeOptions.Asynchronous);
+            client.Connect(timeout);
+            return client;
+        }
     }
 }

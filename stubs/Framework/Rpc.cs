@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Threading;
 using System.Threading.Tasks;
 using StreamJsonRpc;
 using Torritix.Client.Framework.Security.Interfaces;
@@ -60,7 +59,7 @@ namespace Torritix.RPC.Transport
         private readonly IPipeSecuritySettings securitySettings;
         private readonly TraceSource traceSource;
         private readonly List<NamedPipeServerStream> connections = new List<NamedPipeServerStream>();
-        private CancellationTokenSource listening;
+        private NamedPipeServerStream waiting;
 
         public PipeServer(string pipeName, IPipeSecuritySettings securitySettings, TraceSource traceSource)
         {
@@ -71,17 +70,16 @@ namespace Torritix.RPC.Transport
 
         internal event Action<NamedPipeServerStream> ClientConnected;
 
-        public bool IsStarted => listening != null;
+        public bool IsStarted => waiting != null;
 
         public void Start()
         {
             lock (connections)
             {
-                if (listening == null)
+                if (waiting == null)
                 {
-                    NamedPipeServerStream pipe = CreatePipe();
-                    listening = new CancellationTokenSource();
-                    _ = ListenAsync(pipe, listening.Token);
+                    waiting = CreatePipe();
+                    _ = ListenAsync(waiting);
                 }
             }
         }
@@ -90,8 +88,8 @@ namespace Torritix.RPC.Transport
         {
             lock (connections)
             {
-                listening?.Cancel();
-                listening = null;
+                waiting?.Dispose();
+                waiting = null;
                 connections.ForEach(c => c.Dispose());
                 connections.Clear();
             }
@@ -112,47 +110,40 @@ namespace Torritix.RPC.Transport
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         }
 
-        private async Task ListenAsync(NamedPipeServerStream pipe, CancellationToken token)
+        /// <summary>Hands on each client that connects, and waits for the next on a new pipe, until Stop.</summary>
+        private async Task ListenAsync(NamedPipeServerStream pipe)
         {
             while (true)
             {
                 try
                 {
-                    await pipe.WaitForConnectionAsync(token);
+                    await pipe.WaitForConnectionAsync();
                 }
                 catch (Exception e)
                 {
                     pipe.Dispose();
-                    if (!token.IsCancellationRequested)
+                    if (waiting == pipe)
                     {
                         traceSource?.TraceEvent(TraceEventType.Error, 0, $"pipe {pipeName} stopped listening: {e}");
                     }
                     return;
                 }
 
+                NamedPipeServerStream connected = pipe;
                 lock (connections)
                 {
-                    if (token.IsCancellationRequested)
+                    if (waiting != connected)
                     {
-                        pipe.Dispose();
+                        connected.Dispose();
                         return;
                     }
 
                     connections.RemoveAll(c => !c.IsConnected);
-                    connections.Add(pipe);
+                    connections.Add(connected);
+                    pipe = waiting = CreatePipe();
                 }
 
-                ClientConnected?.Invoke(pipe);
-
-                lock (connections)
-                {
-                    if (token.IsCancellationRequested)
-                    {
-                        return;
-                    }
-
-                    pipe = CreatePipe();
-                }
+                ClientConnected?.Invoke(connected);
             }
         }
     }
