@@ -29,12 +29,12 @@ namespace Torritix.Client.Framework.Security
 
     public sealed class LeafCertConstraints
     {
+        private readonly ThumbprintHashes hashes;
+
         public LeafCertConstraints(ThumbprintHashes hashes)
         {
-            Hashes = hashes;
+            this.hashes = hashes;
         }
-
-        public ThumbprintHashes Hashes { get; }
     }
 
     public sealed class PeAuthenticodeVerifier : IFileSigningVerifier
