@@ -46,11 +46,9 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
         private const string executableExtenstion = ".exe";
 
         /// <summary>
-        /// As a .NET regex this matches a backslash or a backslash-plus-any-character, followed by
-        /// a backslash or any-character-plus-backslash, so it is not limited to literal "." or ".."
-        /// segments.
+        /// Matches a doubled backslash or a "." or ".." segment between backslashes.
         /// </summary>
-        private const string relativePathPattern = "(\\\\|\\\\.)(\\\\|.\\\\)";
+        private const string relativePathPattern = "(\\\\|\\\\\\.)(\\\\|\\.\\\\)";
 
         /// <summary>
         /// represents back slash
@@ -616,6 +614,9 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                     //verify its connected
                     if (!serverManagement.IsActiveClientConnected())
                     {
+                        // A process started by this call is not listed yet, so it is stopped here.
+                        userProcess?.Kill();
+                        userProcess?.Dispose();
                         throw new Exception($"User process failed to connect in time in session {sessionId}");
                     }
 
@@ -919,8 +920,8 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
 
                             process = Process.Start(startInfo);
                             ret = process != null;
-                            // This handler is added on each interactive start and never removed,
-                            // so repeated starts stack up subscriptions.
+                            // Removed first, so repeated starts keep a single subscription.
+                            SystemEvents.PowerModeChanged -= OnPowerModeChanged;
                             SystemEvents.PowerModeChanged += OnPowerModeChanged;
                         }
                         else

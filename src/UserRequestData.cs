@@ -99,9 +99,9 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                 return false;
             }
 
-            // Parameters are compared by reference first. Only requests that pass this check reach
-            // the Equals checks below.
-            if(Param1 != obj.Param1 || Param2 != obj.Param2)
+            // A parameter set on one request only is a mismatch. Set parameters are compared by
+            // value with the Equals checks below.
+            if((Param1 == null) != (obj.Param1 == null) || (Param2 == null) != (obj.Param2 == null))
             {
                 return false;
             }

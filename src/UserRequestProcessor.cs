@@ -159,8 +159,8 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                 return;
             }
 
-            // The redirection check runs only when the file exists. A name that does not resolve
-            // as a file skips it and goes straight to the shell.
+            // Only an existing file that passes the redirection check is started. A name that does
+            // not resolve as a file, such as one found through the search path, is refused.
             if (File.Exists(fileName))
             {
                 PathRedirectionReturn returnCode = PathHelper.CheckPathRedirection(fileName);
@@ -170,6 +170,11 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                               $"Executable path contains a redirection and will not be started.");
                     return;
                 }
+            }
+            else
+            {
+                Log?.Error($"{fileName} is not an existing file and will not be started.");
+                return;
             }
 
             // The "runas" verb needs UseShellExecute = true so the program starts elevated. Start

@@ -279,6 +279,8 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                 }
                 catch (Exception)
                 {
+                    // A failed start frees the pipe and RPC host it made, so a retry or Stop finds none.
+                    Dispose();
                     throw;
                 }
             }
@@ -341,8 +343,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
             // start the server, which will start listening on the pipe
             serverPipe.Start();
             // Both event handlers are attached only after the pipe is confirmed started. A failed
-            // start leaves no handlers attached, but serverPipe and host remain assigned until
-            // Stop or Dispose.
+            // start leaves no handlers attached, and Start frees serverPipe and host.
             if (!serverPipe.IsStarted)
             {
                 throw new Exception("Could not start PipeServer.");

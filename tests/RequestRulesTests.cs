@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Threading;
+using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.Client.Framework.Plugin.UserProcess;
 using Torritix.Client.Framework.UserProcess.Interfaces;
@@ -50,7 +53,27 @@ namespace AgentUserServiceHost.Tests
         }
 
         [Fact]
-        public void IsDuplicate_MatchesOnlyTheSamePluginRequestMessageAndParameterObjects()
+        public void RunApp_RefusesANameThatIsNotAnExistingFile()
+        {
+            var error = new StringWriter();
+            TextWriter standardError = Console.Error;
+            Console.SetError(error);
+            try
+            {
+                new UserRequestProcessor(new NoPlugins(), new UserRequestData(UserProcessRequest.UserProcess_RunApp, "true", null, null), new Log("RunAppTest"), false).StartThread();
+            }
+            finally
+            {
+                Console.SetError(standardError);
+            }
+
+            string logged = string.Join("\n", error.ToString().Split('\n').Where(line => line.Contains("[RunAppTest]")));
+            Assert.Contains("true is not an existing file", logged);
+            Assert.DoesNotContain("attempting to run", logged);
+        }
+
+        [Fact]
+        public void IsDuplicate_MatchesOnlyTheSamePluginRequestMessageAndParameters()
         {
             Guid pluginId = Guid.NewGuid();
             object param = "p";
@@ -62,7 +85,9 @@ namespace AgentUserServiceHost.Tests
             Assert.False(request.IsDuplicate(Request(Guid.NewGuid(), 1, param)));
             Assert.False(request.IsDuplicate(Request(pluginId, 1, param, sync: false)));
             Assert.False(request.IsDuplicate(Request(pluginId, 2, param)));
-            Assert.False(request.IsDuplicate(Request(pluginId, 1, new string('p', 1))));
+            Assert.True(request.IsDuplicate(Request(pluginId, 1, new string('p', 1))));
+            Assert.False(request.IsDuplicate(Request(pluginId, 1, "q")));
+            Assert.False(request.IsDuplicate(Request(pluginId, 1, null)));
             Assert.False(Request(Guid.Empty, 1, param).IsDuplicate(Request(Guid.Empty, 1, param)));
         }
 
