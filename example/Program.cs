@@ -11,7 +11,7 @@ using Torritix.Client.Framework.UserProcess;
 
 var config = new AgentConfig { UserProcessMutexGuid = Guid.NewGuid() };
 string pluginFolder = Path.GetDirectoryName(typeof(AgentUserServiceHost).Assembly.Location);
-var agent = new Agent("Example" + Environment.ProcessId, config, new[] { Path.Combine(pluginFolder, MutexHelper.UserProcessExecultabelName) });
+var agent = new Agent("Example" + Environment.ProcessId, config, new[] { Path.Combine(pluginFolder, MutexHelper.UserProcessExecutableName) });
 
 var plugin = new AgentUserServiceHost(agent);
 plugin.OnStartPlugin();

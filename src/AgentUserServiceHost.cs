@@ -43,7 +43,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
         /// <summary>
         /// extension for executable
         /// </summary>
-        private const string executableExtenstion = ".exe";
+        private const string executableExtension = ".exe";
 
         /// <summary>
         /// Matches a doubled backslash or a "." or ".." segment between backslashes.
@@ -211,7 +211,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                 }
                 else
                 {
-                    this.userProcessExecutable = Path.Combine(currentAssemblyDir, Torritix.Client.Framework.Plugin.UserProcess.MutexHelper.UserProcessExecultabelName);
+                    this.userProcessExecutable = Path.Combine(currentAssemblyDir, Torritix.Client.Framework.Plugin.UserProcess.MutexHelper.UserProcessExecutableName);
                 }
 
                 // The redirection checks run only when the file exists at construction time; a
@@ -696,7 +696,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
 
             string fileName = Path.GetFileName(userProcessExecutablePath).Trim();
             // Only ".exe" is accepted, compared case-insensitively, so "Helper.EXE" passes.
-            if (!(Path.GetExtension(fileName).Equals(executableExtenstion, StringComparison.OrdinalIgnoreCase)))
+            if (!(Path.GetExtension(fileName).Equals(executableExtension, StringComparison.OrdinalIgnoreCase)))
             {
                 errorMessage = "AgentConfig.UserProcessExecutable file type is not supported or is invalid, allowed extension for UserProcessExecutable is .exe. Passed in agentConfig.UserProcessExecutable value is " + userProcessExecutablePath + ".";
                 log?.Error(errorMessage);

@@ -1,5 +1,5 @@
 using System;
-using ProcessS = System.Diagnostics.Process;
+using System.Diagnostics;
 using System.IO;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Interfaces;
@@ -179,7 +179,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
 
             // The "runas" verb needs UseShellExecute = true so the program starts elevated. Start
             // failures are logged, not rethrown.
-            var startInfo = new System.Diagnostics.ProcessStartInfo
+            var startInfo = new ProcessStartInfo
             {
                 Arguments = processParams ?? String.Empty,
                 UseShellExecute = true,
@@ -190,7 +190,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
 
             try
             {
-                ProcessS.Start(startInfo);
+                Process.Start(startInfo);
             }
             catch (Exception e)
             {

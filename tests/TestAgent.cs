@@ -12,7 +12,7 @@ namespace AgentUserServiceHost.Tests
     {
         public static readonly string PluginFolder = Path.GetDirectoryName(typeof(Torritix.Client.Framework.Plugin.UserProcess.AgentUserServiceHost).Assembly.Location);
 
-        public static readonly string UserProcessPath = Path.Combine(PluginFolder, MutexHelper.UserProcessExecultabelName);
+        public static readonly string UserProcessPath = Path.Combine(PluginFolder, MutexHelper.UserProcessExecutableName);
 
         public static Agent Create(string userProcessExecutable = null, params string[] trustedFiles) =>
             new Agent("AUSH" + Guid.NewGuid().ToString("N").Substring(0, 12),
