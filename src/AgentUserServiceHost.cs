@@ -199,7 +199,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                     // value differs from the file name and a warning is logged.
                     if (!fileName.Equals(agentConfig.UserProcessExecutable.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
-                        log?.Warning($"{(nameof(AgentConfig.UserProcessExecutable))} was modified from {agentConfig.UserProcessExecutable} to {this.userProcessExecutable}");
+                        log?.Warning($"{nameof(AgentConfig.UserProcessExecutable)} was modified from {agentConfig.UserProcessExecutable} to {this.userProcessExecutable}");
                     }
 
                     // This compares the resolved full path with the configured value, so it is
@@ -211,7 +211,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                 }
                 else
                 {
-                    this.userProcessExecutable = Path.Combine(currentAssemblyDir, Torritix.Client.Framework.Plugin.UserProcess.MutexHelper.UserProcessExecutableName);
+                    this.userProcessExecutable = Path.Combine(currentAssemblyDir, MutexHelper.UserProcessExecutableName);
                 }
 
                 // The redirection checks run only when the file exists at construction time; a
@@ -696,7 +696,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
 
             string fileName = Path.GetFileName(userProcessExecutablePath).Trim();
             // Only ".exe" is accepted, compared case-insensitively, so "Helper.EXE" passes.
-            if (!(Path.GetExtension(fileName).Equals(executableExtension, StringComparison.OrdinalIgnoreCase)))
+            if (!Path.GetExtension(fileName).Equals(executableExtension, StringComparison.OrdinalIgnoreCase))
             {
                 errorMessage = "AgentConfig.UserProcessExecutable file type is not supported or is invalid, allowed extension for UserProcessExecutable is .exe. Passed in agentConfig.UserProcessExecutable value is " + userProcessExecutablePath + ".";
                 log?.Error(errorMessage);
@@ -908,7 +908,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                         //just make sure the user running the process is the same session id
                         if (Platform.Instance.GetActiveUserSessionId() == Platform.Instance.GetCurrentUserSessionId())
                         {
-                            string action = (ProcessSecurityHelperWrapper.IsCurrentProcessRunningElevated()) ? "runas" : "open";
+                            string action = ProcessSecurityHelperWrapper.IsCurrentProcessRunningElevated() ? "runas" : "open";
 
                             ProcessStartInfo startInfo = new ProcessStartInfo
                             {
@@ -1104,6 +1104,6 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
             }
 
             #endregion
-        };
+        }
     }
 }

@@ -28,7 +28,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
             return $"{mutexId}-{sessionId}";
         }
 
-        public static string UserProcessExecutableName = $"Torritix.Client.Framework.UserProcess.exe";
+        public static string UserProcessExecutableName = "Torritix.Client.Framework.UserProcess.exe";
 
         /// <summary>
         /// Gets the name with unique suffix used to mark the Agent as running.

@@ -11,7 +11,6 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
 {
     using System.IO.Pipes;
     using System.Runtime.Versioning;
-    using Torritix.Client.Framework.Security;
 
     public static class TransportSecurityHelper
     {
@@ -41,16 +40,14 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
             // Off Windows no signing verifier is created, and null is passed to the settings.
             if (OperatingSystem.IsWindows())
             {
-
                 peSigningVerifier = new PeAuthenticodeVerifier
                 {
                     Constraints = new LeafCertConstraints(thumbPrintHash),
                 };
             }
 
-            PipeSecurity pipeSecurity;
             // The elevated pipe ACL is always used; there is no other branch.
-            pipeSecurity = PipeSecuritySettings.CreateElevatedPipeSecurity();
+            PipeSecurity pipeSecurity = PipeSecuritySettings.CreateElevatedPipeSecurity();
             if (log != null)
             {
                 log.Trace("Using Elevated Pipe Security in Release mode");

@@ -401,8 +401,7 @@ namespace Torritix.Client.Framework.Plugin.UserProcess
                     await host.PublishInterfaceAsync(typeof(IUserServiceHost), this, context);
 
                     // get proxy object for client callbacks
-                    object obj = await host.GetInterfaceAsync(typeof(IUserServiceClient), context);
-                    IUserServiceClient proxy = (IUserServiceClient)obj;
+                    IUserServiceClient proxy = (IUserServiceClient)await host.GetInterfaceAsync(typeof(IUserServiceClient), context);
 
                     // get session id of remote caller
                     int sessionId = await proxy.GetSessionIdAsync();
